@@ -255,7 +255,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Controllers
             Guid meshId,
             Guid geometryId = default,
             Location locationFilter = null,
-            MeshQuery.MeshMetrics metrics = MeshQuery.MeshMetrics.ElementCount
+            MeshQuery.MeshMetrics metrics = MeshQuery.MeshMetrics.ElementAndNodeCounts
             )
         {
             if (meshId == Guid.Empty)

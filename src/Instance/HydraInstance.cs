@@ -155,11 +155,11 @@ namespace Melmedex.Artemis.Mesh.Hydra.Instance
             return combined;
         }
 
-        public MeshStatisticsReturn GetStatistics(ISet<ITopologyView>? locations = null, Melmedex.Artemis.Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics meshMetric = Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.Count)
+        public MeshStatisticsReturn GetStatistics(ISet<ITopologyView>? locations = null, Melmedex.Artemis.Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics meshMetric = Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.ElementAndNodeCounts)
         {
             // The metric path is taken only when locations are given and a real metric is
-            // requested. Count, or null locations, falls through to plain node and element counts.
-            if(locations != null && meshMetric != Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.Count)
+            // requested. ElementAndNodeCounts, or null locations, falls through to plain node and element counts.
+            if(locations != null && meshMetric != Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.ElementAndNodeCounts)
             {
                 return GetAdvancedMeshStatistics(locations, meshMetric);
             }

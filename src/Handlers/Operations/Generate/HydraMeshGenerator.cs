@@ -178,7 +178,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
                     _KeepMidSideNodes = Convert.ToInt32(
                         midsideNodes.MidsideNodes switch
                         {
-                              MidsideNodeSettings.Keep => throw new NotSupportedException(),
+                              MidsideNodeSettings.Kept => throw new NotSupportedException(),
                               MidsideNodeSettings.ProgramControlled => containsSolids && !(simulationType == SimulationType.Fluids),
                               MidsideNodeSettings.Dropped => false,
                               MidsideNodeSettings.Active => true,
@@ -218,7 +218,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
         /// <param name="activeDiagonal">The length of the diagonal of a rectangle bounding the active geometry.</param>
         /// <param name="fullDiagonal">The length of the diagonal of a rectangle bounding all the geometry.</param>
         /// <param name="fidelity">The fidelity to use for simulation.</param>
-        public void SetGlobalControls(SimulationType simulationType, AimGlobalFidelitySettingDto fidelitySettings, double activeDiagonal, double fullDiagonal, SolutionFidelity fidelity = SolutionFidelity.Medium)
+        public void SetGlobalControls(SimulationType simulationType, AimGlobalFidelitySettingDto fidelitySettings, double activeDiagonal, double fullDiagonal, SolutionFidelity fidelity = SolutionFidelity.Standard)
         {
             this._meshingDriver.ProjectDirectory = this._hydraInstance.WorkingDirectory;
             this._meshingDriver.ProjectName = Guid.NewGuid().ToString();
@@ -570,13 +570,13 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
             {
                 switch (fidelity)
                 {
-                    case SolutionFidelity.Coarse:
+                    case SolutionFidelity.Local:
                         spanningAngleDegrees = 70;
                         break;
-                    case SolutionFidelity.Low:
+                    case SolutionFidelity.Coarse:
                         spanningAngleDegrees = 51;
                         break;
-                    case SolutionFidelity.Medium:
+                    case SolutionFidelity.Standard:
                         spanningAngleDegrees = 45;
                         break;
                     case SolutionFidelity.High:
@@ -591,13 +591,13 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
             {
                 switch (fidelity)
                 {
-                    case SolutionFidelity.Coarse:
+                    case SolutionFidelity.Local:
                         spanningAngleDegrees = 36;
                         break;
-                    case SolutionFidelity.Low:
+                    case SolutionFidelity.Coarse:
                         spanningAngleDegrees = 24;
                         break;
-                    case SolutionFidelity.Medium:
+                    case SolutionFidelity.Standard:
                         spanningAngleDegrees = 18;
                         break;
                     case SolutionFidelity.High:
