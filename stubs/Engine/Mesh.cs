@@ -369,33 +369,33 @@ namespace Melmedex.JIDL.Common.Interop.HydraMesh
 
     internal class PrincipalRegionMesh : IPrincipalRegionMesh
     {
+        private static readonly int[] All = { -1, -1, -1 };
         private readonly BodyGrid _grid;
 
         public PrincipalRegionMesh(BodyGrid grid) => _grid = grid;
 
         public void GetVolElemInfoColl(VolElemTypeEnum type, ElementInfoEnum info, out IVolElemInfoColl collection)
         {
-            collection = new VolElemInfoColl(_grid?.Elements(new[] { -1, -1, -1 }) ?? Enumerable.Empty<VolElemInfo>());
+            collection = new VolElemInfoColl(_grid?.Elements(All) ?? Enumerable.Empty<VolElemInfo>());
         }
 
         public void GetVolElemInfoCollByRef(uint referenceId, ElementInfoEnum info, out IVolElemInfoColl collection)
         {
-            int[] sides = null;
-            bool found = _grid != null && _grid.TryGetSides(referenceId, out sides);
-            collection = new VolElemInfoColl(found ? _grid.Elements(sides) : Enumerable.Empty<VolElemInfo>());
+            collection = new VolElemInfoColl(Sides(referenceId) is { } sides ? _grid.Elements(sides) : Enumerable.Empty<VolElemInfo>());
         }
 
         public void GetNodeInfoColl(NodeTypeEnum type, NodeInfoEnum info, out INodeInfoColl collection)
         {
-            collection = new NodeInfoColl(_grid?.Nodes(new[] { -1, -1, -1 }) ?? Enumerable.Empty<NodeInfo>());
+            collection = new NodeInfoColl(_grid?.Nodes(All) ?? Enumerable.Empty<NodeInfo>());
         }
 
         public void GetNodeInfoCollByRef(uint referenceId, NodeInfoEnum info, out INodeInfoColl collection)
         {
-            int[] sides = null;
-            bool found = _grid != null && _grid.TryGetSides(referenceId, out sides);
-            collection = new NodeInfoColl(found ? _grid.Nodes(sides) : Enumerable.Empty<NodeInfo>());
+            collection = new NodeInfoColl(Sides(referenceId) is { } sides ? _grid.Nodes(sides) : Enumerable.Empty<NodeInfo>());
         }
+
+        /// <summary>Gets the sides a face or edge of this body holds each axis to; null for any other id.</summary>
+        private int[] Sides(uint referenceId) => _grid != null && _grid.TryGetSides(referenceId, out int[] sides) ? sides : null;
     }
 }
 

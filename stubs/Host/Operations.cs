@@ -190,8 +190,6 @@ namespace Melmedex.Artemis.Mesh.Module.Contracts.Contexts
     {
         public GenerateMeshContext(IModuleManager moduleManager, Guid operationId, ILogger logger, IFileManager fileManager, IGeometryView geometry, IMeshWorkspaceView meshWorkspace)
         {
-            ModuleManager = moduleManager;
-            OperationId = operationId;
             Logger = logger;
             Geometry = geometry;
             MeshWorkspace = meshWorkspace;
@@ -200,10 +198,6 @@ namespace Melmedex.Artemis.Mesh.Module.Contracts.Contexts
             ProtectedTopologies = meshWorkspace.ProtectedParts == null ? null : Resolve(meshWorkspace.ProtectedParts).OfType<IPartView>().ToHashSet();
             OutputDirectory = fileManager.CreateMesh(operationId);
         }
-
-        public IModuleManager ModuleManager { get; }
-
-        public Guid OperationId { get; }
 
         public ILogger Logger { get; }
 
