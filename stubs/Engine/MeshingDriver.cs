@@ -204,20 +204,20 @@ namespace Melmedex.JIDL.Common.Interop.AnsMeshingDriver.AnsMeshingDriverLib
     /// <summary>Progress of a meshing run: the driver's last message.</summary>
     public class MeshingProgress : ComEntity, IMeshingProgress
     {
-        private volatile string _message;
+        private (string Text, DateTime Time) _message;
 
         /// <inheritdoc />
         public bool IsMeshingInterrupted() => false;
 
-        /// <inheritdoc />
+        /// <summary>Gets the last message and the seconds since it was reported; none before the first.</summary>
         public string GetMeshingProgressInfo(out double heartBeatTimeInSeconds)
         {
-            string message = _message;
-            heartBeatTimeInSeconds = message == null ? 0 : 1;
-            return message;
+            (string text, DateTime time) = _message;
+            heartBeatTimeInSeconds = text == null ? 0 : (DateTime.UtcNow - time).TotalSeconds;
+            return text;
         }
 
-        internal void Report(string message) => _message = message;
+        internal void Report(string message) => _message = (message, DateTime.UtcNow);
     }
 
     /// <summary>The meshing state of one context: needs-meshed and active ids, messages, configuration state.</summary>
