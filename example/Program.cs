@@ -39,7 +39,11 @@ services.AddScoped<IRuleEngine, RuleEngine>();
 new HydraProvider().Register(new ConfigContainer(services));
 services.AddControllers()
     .AddApplicationPart(typeof(HydraProvider).Assembly)
-    .AddJsonOptions(o => o.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));
+    .AddJsonOptions(o =>
+    {
+        o.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter());
+        o.JsonSerializerOptions.NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals;
+    });
 
 var app = builder.Build();
 app.MapControllers();

@@ -1,25 +1,15 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Melmedex.Artemis.Data.Contracts.Models;
-using Melmedex.Artemis.Host;
-using Melmedex.Artemis.Mesh.Hydra.Controllers;
-using Melmedex.Artemis.Mesh.Hydra.Instance;
-using Melmedex.Artemis.Module.Contracts.Instances;
-using Melmedex.Artemis.Module.Contracts.Persistence;
 using Melmedex.Artemis.Simulation.Contracts.Data.Core.Locations;
 using Melmedex.Artemis.Simulation.Contracts.Data.Core.Numeric.Values;
 using Melmedex.Artemis.Simulation.Contracts.Data.Enums;
 using Melmedex.Artemis.Simulation.Contracts.Data.Objects.AuxiliaryDefinitions.Mesh;
 using Melmedex.Artemis.Simulation.Contracts.Data.Settings;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Hydra.Tests
@@ -40,7 +30,7 @@ namespace Hydra.Tests
         }
 
         [Fact]
-        public async Task MetricsMergeOverSeveralLocations()
+        public async Task MetricsMergeOverSeveralLocationsOrCoverOneElement()
         {
             var stats = await HostFixture.Json(await _host.Stats(_host.MeshA, "&metrics=AspectRatio", HostFixture.Set(3, 4)));
 
@@ -49,6 +39,18 @@ namespace Hydra.Tests
             Assert.Equal(4.0 / 3, stats.GetProperty("maximum").GetDouble(), 9);
             Assert.Equal((54 + 18 * 4.0 / 3) / 72, stats.GetProperty("average").GetDouble(), 9);
             Assert.Equal(Math.Sqrt((72 * (54 + 18 * 16.0 / 9) - Math.Pow(54 + 24, 2)) / (72 * 71)), stats.GetProperty("standardDeviation").GetDouble(), 9);
+
+            var size = new Quantity { Value = 50, Unit = new() { Factor = 0.001 } };
+            string workspace = _host.AddWorkspace(new MeshWorkspaceEntity
+            {
+                Scope = new TopologyReferenceLocation { ReferenceId = 1 },
+                GlobalFidelity = new AimGlobalFidelitySettingDto { SizeFunctionMethod = new AimGlobalFidelitySettingDto.SizeFunction.UserDefined { MaximumSize = size, MaximumFaceSize = size, MinimumSize = size } },
+            });
+            (Guid id, _) = await _host.Run(workspace);
+            var single = await HostFixture.Json(await _host.Stats(id, "&metrics=AspectRatio", HostFixture.Reference(4)));
+
+            Assert.Equal(1, single.GetProperty("elementCount").GetInt32());
+            Assert.Equal("NaN", single.GetProperty("standardDeviation").GetString());
         }
 
         [Fact]
@@ -79,17 +81,12 @@ namespace Hydra.Tests
         [Fact]
         public async Task ImportThatFailsToLoadRemovesTheUpload()
         {
-            string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            var fileManager = new FileManager(root);
-            using var scope = _host.Services.CreateScope();
-            var controller = new HydraController(NullLogger<HydraController>.Instance, new UnloadableManager(), new ModuleManager(scope.ServiceProvider), fileManager, null, null);
             Guid id = Guid.NewGuid();
-            var file = new FormFile(new MemoryStream(new byte[] { 1 }), 0, 1, "file", "mesh.acmo");
 
-            ActionResult<Guid> result = await controller.ImportMeshAsync(id, file);
+            await AssertBadRequest(_host.Import(id, "broken.acmo", System.Text.Encoding.UTF8.GetBytes("hello")), "The file failed to load");
 
-            Assert.Equal("The file failed to load", Assert.IsType<BadRequestObjectResult>(result.Result).Value);
-            Assert.False(Directory.Exists(Path.Combine(root, "Mesh", id.ToString())));
+            Assert.False(Directory.Exists(Path.Combine(HostFixture.DataPath, "Mesh", id.ToString())));
+            Assert.Equal(HttpStatusCode.NotFound, (await _host.Stats(id)).StatusCode);
         }
 
         [Fact]
@@ -184,22 +181,6 @@ namespace Hydra.Tests
         {
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             Assert.Equal(message, await response.Content.ReadAsStringAsync());
-        }
-
-        /// <summary>An instance manager whose folders never load.</summary>
-        private class UnloadableManager : IHydraInstanceManager
-        {
-            public void PrepareHydraDirectory(IPersistedDirectory persistedDirectory) => throw new InvalidDataException("not a mesh");
-
-            public BorrowedInstance<IHydraInstance> CreateOrLoad(IPersistedDirectory persistedDirectory) => throw new NotSupportedException();
-
-            public BorrowedInstance<IHydraInstance> BorrowInstance(Guid id) => throw new NotSupportedException();
-
-            public BorrowedInstance<IHydraInstance> BorrowInstanceOrDefault(Guid id) => null;
-
-            public void Dispose()
-            {
-            }
         }
     }
 }

@@ -155,12 +155,12 @@ namespace Melmedex.Artemis.Module.Contracts.Instances
 namespace Melmedex.Artemis.Module.Contracts.Instances.Common
 {
     /// <summary>
-    /// Lends out instances kept in persisted folders: a folder registered alone is loaded on its first borrow;
-    /// loaded instances are unloaded when the manager is disposed. Thread-safe.
+    /// Lends out instances kept in persisted folders; loaded instances are unloaded when the manager is disposed.
+    /// Thread-safe.
     /// </summary>
     public abstract class FileBasedInstanceManager<T> : ISharedInstanceManager<T>, IDisposable where T : class, ISharedInstance
     {
-        private readonly Dictionary<Guid, (IPersistedDirectory Directory, T Instance)> _entries = new();
+        private readonly Dictionary<Guid, T> _entries = new();
 
         protected FileBasedInstanceManager(IFileManager fileManager) => FileManager = fileManager;
 
@@ -181,18 +181,12 @@ namespace Melmedex.Artemis.Module.Contracts.Instances.Common
         {
             lock (_entries)
             {
-                if (!_entries.TryGetValue(id, out var entry))
+                if (!_entries.TryGetValue(id, out T instance))
                 {
                     return null;
                 }
 
-                if (entry.Instance == null)
-                {
-                    entry.Instance = LoadInstance(entry.Directory);
-                    _entries[id] = entry;
-                }
-
-                return new BorrowedInstance<T>(entry.Instance);
+                return new BorrowedInstance<T>(instance);
             }
         }
 
@@ -200,7 +194,7 @@ namespace Melmedex.Artemis.Module.Contracts.Instances.Common
         {
             lock (_entries)
             {
-                foreach (T instance in _entries.Values.Select(e => e.Instance).Where(i => i != null))
+                foreach (T instance in _entries.Values)
                 {
                     UnloadInstance(instance);
                 }
@@ -209,8 +203,8 @@ namespace Melmedex.Artemis.Module.Contracts.Instances.Common
             }
         }
 
-        /// <summary>Registers a folder whose instance is loaded on its first borrow.</summary>
-        protected void AddInstance(IPersistedDirectory directory) => Add(directory, null);
+        /// <summary>Loads the instance of a folder and registers it; a load error reaches the caller.</summary>
+        protected void AddInstance(IPersistedDirectory directory) => Add(directory, LoadInstance(directory));
 
         /// <summary>Registers a loaded instance.</summary>
         protected void AddInstance(T instance, IPersistedDirectory directory) => Add(directory, instance);
@@ -223,7 +217,7 @@ namespace Melmedex.Artemis.Module.Contracts.Instances.Common
         {
             lock (_entries)
             {
-                if (!_entries.TryAdd(directory.Id, (directory, instance)))
+                if (!_entries.TryAdd(directory.Id, instance))
                 {
                     throw new InvalidOperationException($"An instance with id {directory.Id} is already registered");
                 }
