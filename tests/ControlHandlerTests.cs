@@ -35,7 +35,7 @@ namespace Hydra.Tests
             Assert.Equal(0, created.SubType);
             Assert.Equal(0.5, (double)Field(created, F.DSRefine2Edge_ElementSize), 9);
             Assert.Equal(new object[] { 0, 4, 2, 1.2, 1 }, new[] { F.DSRefine2Edge_Method, F.DSRefine2SizeMethod, F.DSRefine2EdgeAdvanced_SizeMethod, F.DSRefine2EdgeAdvanced_GrowthRate, F.DSRefine2LocalSizingMethod }.Select(f => Field(created, f)));
-            Assert.Equal(111u, Assert.Single(created.References).m_id);
+            Assert.Equal(10u, Assert.Single(created.References).m_id);
             Assert.Equal((10u, 9u), Assert.Single(created.Topologies));
         }
 
@@ -110,16 +110,13 @@ namespace Hydra.Tests
         }
 
         [Fact]
-        public void ZeroBoundaryLayersEndTheMethod()
+        public void ZeroBoundaryLayersCreateNoControl()
         {
             var control = new BoundaryRefinement { Location = Boxes.At(101, 201), DefineBy = new Definition.TotalThickness { NumberOfLayers = 0 } };
 
             new BoundaryRefinementHydraHandler(_geometry).CreateControl(_controls, control);
 
-            var created = (AnsMeshControl)_controls[Assert.Single(Enumerable.Range(1, _controls.Count))];
-            Assert.Equal(DSMeshControls.DS_BOUNDARYLAYERCTRL, created.ControlType);
-            Assert.Equal(1, created.GetDataLength());
-            Assert.Empty(created.References);
+            Assert.Equal(0, _controls.Count);
         }
 
         [Fact]
@@ -129,7 +126,8 @@ namespace Hydra.Tests
 
             Assert.Equal(DSMeshControls.DS_CONTROLTYPE_REFINE, created.ControlType);
             Assert.Equal(new object[] { (int)DSMeshRefineType.DS_TETREFINEMENT, (int)DSMeshRefineLevel.DS_FULLREFINE, 0 }, new[] { 0, 1, 2 }.Select(i => created.GetData(i).GetValue()));
-            Assert.Equal((10u, 1u), Assert.Single(created.Topologies));
+            Assert.Equal(10u, Assert.Single(created.References).m_id);
+            Assert.Equal((10u, 3u), Assert.Single(created.Topologies));
         }
 
         [Fact]
@@ -176,7 +174,7 @@ namespace Hydra.Tests
 
         private AnsMeshControl Refine(ElementRefinementShapeDefinition shape, MidsideNodeSettings midside)
         {
-            new ElementRefinementHydraHandler(_geometry).CreateControl(_controls, new ElementRefinement { Location = Boxes.At(1), Shape = shape, MidsideNodes = midside });
+            new ElementRefinementHydraHandler(_geometry).CreateControl(_controls, new ElementRefinement { Location = Boxes.At(101), Shape = shape, MidsideNodes = midside });
             return (AnsMeshControl)_controls[_controls.Count];
         }
     }

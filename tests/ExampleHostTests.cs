@@ -147,18 +147,18 @@ namespace Hydra.Tests
         [Fact]
         public async Task ExportWritesTheMesh()
         {
-            string path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.acmo");
+            string name = $"{Guid.NewGuid()}.acmo";
 
-            var response = await _host.Client.PostAsync($"/Hydra/ExportMesh/{_host.MeshA}/export?filePath={path}", null);
+            var response = await _host.Client.PostAsync($"/Hydra/ExportMesh/{_host.MeshA}/export?filePath={name}", null);
 
             Assert.Equal(_host.MeshA, (await HostFixture.Json(response)).GetGuid());
-            Assert.Equal(2, JsonDocument.Parse(File.ReadAllText(path)).RootElement.GetArrayLength());
+            Assert.Equal(2, JsonDocument.Parse(File.ReadAllText(Path.Combine(HostFixture.DataPath, "Mesh", _host.MeshA.ToString(), name))).RootElement.GetArrayLength());
         }
 
         [Fact]
         public async Task ImportTakesAnExportedMeshUnderANewId()
         {
-            string path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.acmo");
+            string path = Path.Combine(HostFixture.DataPath, "Mesh", _host.MeshA.ToString(), $"{Guid.NewGuid()}.acmo");
             await _host.Client.PostAsync($"/Hydra/ExportMesh/{_host.MeshA}/export?filePath={path}", null);
             Guid id = Guid.NewGuid();
 

@@ -13,6 +13,8 @@ using Melmedex.Artemis.Simulation.Contracts.Data.Queries;
 using Melmedex.Artemis.Simulation.Contracts.Data.Settings;
 using Melmedex.JIDL.Common.Interop.AnsMeshingDriver.AnsMeshingDriverLib;
 using Melmedex.JIDL.Common.Interop.AnsStdObjects.ANSSTDOBJECTSLib;
+using Melmedex.JIDL.Common.Interop.HydraMesh;
+using Melmedex.JIDL.Runtime.InteropServices;
 using Xunit;
 using SizeFunction = Melmedex.Artemis.Simulation.Contracts.Data.Settings.AimGlobalFidelitySettingDto.SizeFunction;
 
@@ -37,6 +39,18 @@ namespace Hydra.Tests
             Assert.Equal((1, 2, 1.2), (stats.Minimum, stats.Maximum, Math.Round(stats.Average, 9)));
             var resumed = new HydraInstance(null, Guid.NewGuid(), Path.Combine(_directory, "mesh.acmo")).GetStatistics();
             Assert.Equal((20ul, 63ul), (resumed.ElementCount, resumed.NodeCount));
+        }
+
+        [Fact]
+        public void RemeshingABodyLeavesDenseIds()
+        {
+            var instance = NewInstance();
+            Generate(instance, MidsideNodeSettings.Dropped, SimulationType.Structural, 1, 2);
+
+            Assert.Equal(MeshGenerationStatus.Success, Generate(instance, MidsideNodeSettings.Dropped, SimulationType.Structural, 1).MeshStatus);
+
+            var mesh = AnsCommonInterop.GetComObject<IAssemblyMesh>(instance.HydraPointer);
+            Assert.Equal((63, 20), (mesh.GetMaxNodeId(0, 0), mesh.GetMaxElementId(0, 0)));
         }
 
         [Fact]

@@ -75,7 +75,10 @@ namespace Hydra.Tests
             await AssertBadRequest(_host.Import(id, "mesh.txt", content), "Supplied file must be an .acmo.");
             await AssertBadRequest(_host.Client.PostAsync($"/Hydra/ExportMesh/{Guid.Empty}/export?filePath=x.acmo", null), "Mesh contexts with an ID of 0 are not allowed");
             await AssertBadRequest(_host.Client.PostAsync($"/Hydra/ExportMesh/{id}/export?filePath=x.acmo", null), $"No mesh found for id {id}");
-            await AssertBadRequest(_host.Client.PostAsync($"/Hydra/ExportMesh/{_host.MeshA}/export?filePath=/no/such/folder/x.acmo", null), "The file failed to save");
+            await AssertBadRequest(_host.Client.PostAsync($"/Hydra/ExportMesh/{_host.MeshA}/export?filePath=no/such/folder/x.acmo", null), "The file failed to save");
+            string outside = Path.Combine(Path.GetTempPath(), $"{id}.acmo");
+            await AssertBadRequest(_host.Client.PostAsync($"/Hydra/ExportMesh/{_host.MeshA}/export?filePath={outside}", null), "The file path must lie inside the mesh's folder");
+            Assert.False(File.Exists(outside));
         }
 
         [Fact]

@@ -109,6 +109,8 @@ namespace Melmedex.Artemis.Mesh.Hydra.Controllers
 
                 if (fileExtension != ".acmo")
                 {
+                    _rootFileManager.DeletePersistedData(ModuleIdentifier.Mesh, meshId);
+
                     return BadRequest("Supplied file must be an .acmo.");
                 }
             }
@@ -211,7 +213,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Controllers
         ///     Export a mesh.
         /// </summary>
         /// <param name="id">Mesh ID.</param>
-        /// <param name="filePath">File path to save mesh.</param>
+        /// <param name="filePath">File path to save mesh, inside the mesh's folder; a relative path starts there.</param>
         /// <returns>The mesh ID.</returns>
         [HttpPost("{id}/export")]
         public ActionResult<Guid> ExportMesh(Guid id, string filePath)
@@ -230,7 +232,15 @@ namespace Melmedex.Artemis.Mesh.Hydra.Controllers
 
             try
             {
-                hydra.Instance.Export(filePath);
+                string meshFolder = Path.GetFullPath(_rootFileManager.CreateMesh(id).Path) + Path.DirectorySeparatorChar;
+                string exportPath = Path.GetFullPath(filePath, meshFolder);
+
+                if (!exportPath.StartsWith(meshFolder, StringComparison.Ordinal))
+                {
+                    return BadRequest("The file path must lie inside the mesh's folder");
+                }
+
+                hydra.Instance.Export(exportPath);
 
                 return Ok(id);
             }

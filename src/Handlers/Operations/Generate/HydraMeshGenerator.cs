@@ -547,7 +547,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
                     : MeshGenerationStatus.Failure,
             };
 
-            if (outputObject.MeshStatus == MeshGenerationStatus.Failure)
+            if (outputObject.MeshStatus != MeshGenerationStatus.NoMesh)
             {
                 CondenseIds(hydraMesh, AnsCommonInterop.GetComObject<IMeshQuery>(this._hydraInstance.HydraPointer));
             }

@@ -61,11 +61,19 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate.ControlHandle
             }
             // Create a boundary layer mesh control for each body
             var units = _geometryView.GetUnitSystem().GetExpectedUnit(QuantityName.Length);
+            // Zero layers asks for no boundary layer, so no body gets a control and the collection
+            // is left unchanged.
+            if (control.DefineBy is BoundaryRefinementDefinition.TotalThickness { NumberOfLayers: 0 }
+                or BoundaryRefinementDefinition.FirstLayerThickness { MaximumLayers: 0 }
+                or BoundaryRefinementDefinition.SmoothTransition { MaximumLayers: 0 }
+                or BoundaryRefinementDefinition.FirstAspectRatio { MaximumLayers: 0 }
+                or BoundaryRefinementDefinition.LastAspectRatio { MaximumLayers: 0 })
+            {
+                return;
+            }
+
             foreach (var bodyView in bodyToFacesMap.Keys)
             {
-                // The control is added to the collection before the mode is checked, so an early
-                // return below leaves this control in the collection with only its type and layer
-                // flag set.
                 var meshControl = collection.CreateNewControl();
                 meshControl.SetType(DSMeshControls.DS_BOUNDARYLAYERCTRL);
                 meshControl.SetDataI4((int)DSMeshBoundaryLayerControlStructure.DSMeshBoundaryLayerCtrl_LayerDefine, 1);

@@ -25,8 +25,11 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate.ControlHandle
         
         public void CreateControl(IAnsMeshControlColl collection, ElementRefinement control)
         {
-            // The control is created before the shape is checked, so an unhandled shape still
-            // leaves an untyped control in the collection.
+            if (control.Shape is not (ElementRefinementShapeDefinition.Tetrahedrons or ElementRefinementShapeDefinition.Automatic))
+            {
+                return;
+            }
+
             var meshControl = collection.CreateNewControl();
             switch (control.Shape)
             {
@@ -75,7 +78,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate.ControlHandle
                     var part = topologyWithParent.Part;
                     var refData = new DSRefData
                     {
-                        m_id = (uint)topologyView.Reference.Id,
+                        m_id = (uint)part.Reference.Id,
                         m_type = DSRefType.DS_REF_BODY
                     };
                     meshControl.AddReference(refData);

@@ -27,14 +27,13 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate.ControlHandle
 
         public void CreateControl(IAnsMeshControlColl collection, FidelityRefinement control)
         {
-            // The control is created and typed before the location is resolved, so an unresolved
-            // location leaves an empty refine2 control behind.
-            var meshControl = collection.CreateNewControl();
-            meshControl.SetType(DSMeshControls.DS_CONTROLTYPE_REFINE2);
             if (!_geometryView.TryGetLocationView(control.Location, out var views))
             {
                 return;
             }
+
+            var meshControl = collection.CreateNewControl();
+            meshControl.SetType(DSMeshControls.DS_CONTROLTYPE_REFINE2);
 
             var unitSystem = _geometryView.GetUnitSystem();
             var units = unitSystem.GetExpectedUnit(Simulation.Contracts.Data.Enums.QuantityName.Length);
@@ -115,7 +114,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate.ControlHandle
                     var part = topologyWithParent.Part;
                     var refData = new DSRefData
                     {
-                        m_id = (uint)topologyView.Reference.Id,
+                        m_id = (uint)part.Reference.Id,
                         m_type = DSRefType.DS_REF_BODY
                     };
                     meshControl.AddReference(refData);
