@@ -129,7 +129,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Instance
                 return new MeshStatisticsReturn() { ElementCount = (ulong)elementCount, NodeCount = (ulong)nodeCount };
             }
 
-            // sample deviation Sâ‚™
+            // sample deviation Sₙ
             double stdDeviation = Math.Sqrt(Math.Abs(
                 ((combined.metricsLength * combined.metricsSum) - (combined.metricsTotal * combined.metricsTotal)) / (combined.metricsLength * (combined.metricsLength - 1d))
                 ));
@@ -307,9 +307,9 @@ namespace Melmedex.Artemis.Mesh.Hydra.Instance
         /// <summary>
         /// Metric types without a mapping fall back to aspect ratio.
         /// </summary>
-        private int GetMetricKey(Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics metrictype)
+        private int GetMetricKey(Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics metricType)
         {
-            return metrictype switch
+            return metricType switch
             {
                 Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.AspectRatio => (int)_eMetricsType.TET_ASPRATIO,
                 Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.SkewnessNormalVolume => (int)_eMetricsType.TET_SKEW_NORM_VOL,

@@ -134,11 +134,11 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations
                 }
 
                 // Strictly apply fidelity refinements after all local definitions have been mapped and applied
-                var fidenlityRefinements = meshControls.OfType<FidelityRefinement>();
+                var fidelityRefinements = meshControls.OfType<FidelityRefinement>();
                 // The controls are added in a fixed order: fidelity refinements, then boundary
                 // layers, then the optional quality check, then element refinements. Reordering
                 // these blocks changes what the mesher receives first.
-                foreach (var control in fidenlityRefinements)
+                foreach (var control in fidelityRefinements)
                 {
                     meshGenerator.AddMeshingControl(control);
                 }
@@ -167,7 +167,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations
 
                 // This is the length of the target's extents vector. Extents of (3, 4, 0) give 5.
                 // The same value is passed for both size arguments below.
-                var boundingBox = target
+                var boundingBoxDiagonal = target
                     .GetBoundingBox()
                     .Extents
                     .Magnitude;
@@ -179,8 +179,8 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations
                 meshGenerator.SetGlobalControls(
                     Context.EngineeringIntent,
                     useUserSettings ? Context.MeshWorkspace.GlobalFidelity : Context.PhysicsAwareMeshingStep.GlobalSettings,
-                    boundingBox,
-                    boundingBox,
+                    boundingBoxDiagonal,
+                    boundingBoxDiagonal,
                     Context.MeshWorkspace.Fidelity);
 
                 var meshOutput = meshGenerator.GenerateMesh(directory.Path, PublishMeshProgress);
@@ -207,15 +207,15 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations
                 ISet<ITopologyView> refinedLocation,
                 Dictionary<ITopologyView, FidelityRefinement> takenLocations)
             {
-                var location = new HashSet<ITopologyView>();
+                var keptLocations = new HashSet<ITopologyView>();
 
-                foreach (var location1 in refinedLocation)
+                foreach (var location in refinedLocation)
                 {
-                    var contains = takenLocations.TryGetValue(location1, out var takenRefinement);
+                    var contains = takenLocations.TryGetValue(location, out var takenRefinement);
                     if (!contains)
                     {
                         // If it's not contained just add and continue
-                        location.Add(location1);
+                        keptLocations.Add(location);
                         continue;
                     }
 
@@ -225,10 +225,10 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations
                         continue;
                     }
 
-                    location.Add(location1);
+                    keptLocations.Add(location);
                 }
 
-                return location;
+                return keptLocations;
             }
 
             private void PublishMeshProgress(AnsMeshingDriver.IMeshingProgress progress)

@@ -115,9 +115,9 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
         /// This method will update the part manager and initialize the driver's meshing state for all given generators.
         /// </summary>
         /// <param name="bodiesToMesh">The body views to mesh with.</param>
-        /// <param name="midsideNodes">The mid-side node settings object.</param>
+        /// <param name="modelingOptions">The global modeling options holding the mid-side node setting.</param>
         /// <param name="simulationType">The type of simulation to mesh for.</param>
-        public void AddPartMeshingInfo(ICollection<IBodyView> bodiesToMesh, GlobalModelingOptions midsideNodes, SimulationType simulationType)
+        public void AddPartMeshingInfo(ICollection<IBodyView> bodiesToMesh, GlobalModelingOptions modelingOptions, SimulationType simulationType)
         {
             // The AnsMeshingDriver module expects paramaters lists to be 1 based.
             // As a result, we always use 1 as both our mesh and configuration id, this
@@ -176,7 +176,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
                     _MergeTolerance = 0.0,
                     _ProtectedTopos = _protectedTopologyMap.TryGetValue(body.Part, out IAnsUINTColl set) ? set : default,
                     _KeepMidSideNodes = Convert.ToInt32(
-                        midsideNodes.MidsideNodes switch
+                        modelingOptions.MidsideNodes switch
                         {
                               MidsideNodeSettings.Kept => throw new NotSupportedException(),
                               MidsideNodeSettings.ProgramControlled => containsSolids && !(simulationType == SimulationType.Fluids),
@@ -405,31 +405,31 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
                 sb.Append($"MeshControl {i}: ");
                 for (int j = 0; j < control.GetDataLength(); j++)
                 {
-                    Variant coltem = control.GetData(j);
+                    Variant field = control.GetData(j);
                     try
                     {
-                        if (coltem.DataType == VariantType.InterfacePointer)
+                        if (field.DataType == VariantType.InterfacePointer)
                         {
                             try
                             {
-                                var collong = AnsCommonInterop.GetComObject<ILongs>(coltem.DataPTR);
-                                for (int k = 1; k <= collong.Count; k++)
+                                var longs = AnsCommonInterop.GetComObject<ILongs>(field.DataPTR);
+                                for (int k = 1; k <= longs.Count; k++)
                                 {
-                                    sb.Append(string.Format("{0},", collong[k]));
+                                    sb.Append(string.Format("{0},", longs[k]));
                                 }
                             }
                             catch (COMException)
                             {
-                                var colflot = AnsCommonInterop.GetComObject<IFloats>(coltem.DataPTR);
-                                for (int k = 1; k <= colflot.Count; k++)
+                                var floats = AnsCommonInterop.GetComObject<IFloats>(field.DataPTR);
+                                for (int k = 1; k <= floats.Count; k++)
                                 {
-                                    sb.Append(string.Format("{0},", colflot[k]));
+                                    sb.Append(string.Format("{0},", floats[k]));
                                 }
                             }
                         }
                         else
                         {
-                            sb.Append(string.Format("{0};", coltem.GetValue()));
+                            sb.Append(string.Format("{0};", field.GetValue()));
                         }
                     }
                     catch (Exception)

@@ -49,11 +49,11 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate.ControlHandle
             {
                 foreach (var body in face.Bodies)
                 {
-                    if (!bodyToFacesMap.TryGetValue(body, out var f1))
+                    if (!bodyToFacesMap.TryGetValue(body, out var faces))
                     {
-                        bodyToFacesMap.Add(body, f1 = new List<ulong>());
+                        bodyToFacesMap.Add(body, faces = new List<ulong>());
                     }
-                    f1.Add(face.Reference.Id);
+                    faces.Add(face.Reference.Id);
                     // The part is recorded once per body; later faces of the same body do not
                     // overwrite it.
                     if (!bodyToPart.ContainsKey(body)) bodyToPart.Add(body, body.Part);
