@@ -339,7 +339,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Controllers
                 })
                 .WithHandler(context =>
                 {
-                    bool found = _moduleManager.OperationManager.TryGetGenerateMeshHandler("Hydra", out IOperationHandler<MeshOperation> handler);
+                    bool found = _moduleManager.OperationManager.TryGetGenerateMeshHandler(HydraProvider.ModuleIdentifier, out IOperationHandler<MeshOperation> handler);
                     return found ? handler : null;
                 })
                 .WithValidation(_ruleEngine,

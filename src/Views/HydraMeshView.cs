@@ -4,6 +4,7 @@ using Melmedex.Artemis.Geometry.Data.Contracts.Views;
 using Melmedex.Artemis.Mesh.Data.Contracts.Components;
 using Melmedex.Artemis.Mesh.Data.Contracts.Views;
 using Melmedex.Artemis.Mesh.Hydra.Instance;
+using Melmedex.Artemis.Mesh.Hydra.Providers;
 using Melmedex.Artemis.Module.Contracts.Instances;
 using System;
 
@@ -27,7 +28,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Views
 
         public Guid Id => ((ISharedInstance)Instance).Id;
 
-        public string ModuleId => "Hydra";
+        public string ModuleId => HydraProvider.ModuleIdentifier;
 
         #region Constructor
         public HydraMeshView

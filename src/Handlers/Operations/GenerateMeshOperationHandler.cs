@@ -18,7 +18,7 @@ using MeshOperationHandlers = Melmedex.Artemis.Mesh.Module.Contracts.Handlers.Op
 
 namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations
 {
-    [OperationScope.RequireModule("Hydra")]
+    [OperationScope.RequireModule(HydraProvider.ModuleIdentifier)]
     public class GenerateMeshOperationHandler : MeshOperationHandlers.Generate
     {
         protected IHydraInstanceManager HydraInstanceManager { get; }
