@@ -17,7 +17,6 @@ using Melmedex.JIDL.Common.Interop.AnsStdObjects;
 using Melmedex.JIDL.Common.Interop.HydraMesh;
 using Melmedex.JIDL.Common.Interop.HydraMesh.HydraMeshLib;
 using Melmedex.JIDL.Runtime.InteropServices;
-using Melmedex.JIDL.Runtime.InteropServices.Generation;
 using ArtemisNode = Melmedex.Artemis.Mesh.Data.Contracts.Components.MeshNode;
 using ArtemisElement = Melmedex.Artemis.Mesh.Data.Contracts.Components.MeshElement;
 
@@ -38,7 +37,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Instance
         /// <summary>
         /// Zero is returned once the mesh has been disposed and cleared.
         /// </summary>
-        public IntPtr HydraPointer => _mesh == null ? IntPtr.Zero : (_mesh as IComEntity).GetImplementationPointer<ACMOAssemblyRegionMesh>();
+        public IntPtr HydraPointer => _mesh == null ? IntPtr.Zero : _mesh.GetImplementationPointer<ACMOAssemblyRegionMesh>();
 
         public string WorkingDirectory { get; }
 
@@ -84,7 +83,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Instance
          * Create a Mesh Statistics object by doing a similar method to CalculateMeshMetricStats from the HydraMeshQuery.cs (in the grpc plugin), instead of using
          * asynchronous, it will do an immediate-synchronous call
          */
-        private MeshStatisticsReturn GetAdvancedMeshStatistics(ISet<ITopologyView> locations, Melmedex.Artemis.Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics metricType)
+        private MeshStatisticsReturn GetAdvancedMeshStatistics(ISet<ITopologyView> locations, MeshQuery.MeshMetrics metricType)
         {
             // The metric values must be recomputed for this key before any per-body or per-part
             // cache is read, which is why the algorithm runs first.
@@ -155,11 +154,11 @@ namespace Melmedex.Artemis.Mesh.Hydra.Instance
             return combined;
         }
 
-        public MeshStatisticsReturn GetStatistics(ISet<ITopologyView>? locations = null, Melmedex.Artemis.Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics meshMetric = Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.ElementAndNodeCounts)
+        public MeshStatisticsReturn GetStatistics(ISet<ITopologyView>? locations = null, MeshQuery.MeshMetrics meshMetric = MeshQuery.MeshMetrics.ElementAndNodeCounts)
         {
             // The metric path is taken only when locations are given and a real metric is
             // requested. ElementAndNodeCounts, or null locations, falls through to plain node and element counts.
-            if(locations != null && meshMetric != Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.ElementAndNodeCounts)
+            if(locations != null && meshMetric != MeshQuery.MeshMetrics.ElementAndNodeCounts)
             {
                 return GetAdvancedMeshStatistics(locations, meshMetric);
             }
@@ -307,18 +306,18 @@ namespace Melmedex.Artemis.Mesh.Hydra.Instance
         /// <summary>
         /// Metric types without a mapping fall back to aspect ratio.
         /// </summary>
-        private int GetMetricKey(Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics metricType)
+        private int GetMetricKey(MeshQuery.MeshMetrics metricType)
         {
             return metricType switch
             {
-                Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.AspectRatio => (int)_eMetricsType.TET_ASPRATIO,
-                Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.SkewnessNormalVolume => (int)_eMetricsType.TET_SKEW_NORM_VOL,
-                Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.SkewnessNormalAngle => (int)_eMetricsType.TET_SKEW_NORM_ANGLE,
-                Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.MeshRatio => (int)_eMetricsType.TET_MESH_RATIO,
-                Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.PatchConformingOrthogonalQuality => (int)_eMetricsType.TET_SKEW_PATCHQUAL,
-                Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.LocalElementSkewness => (int)_eMetricsType.TET_SKEW_LOCAL,
-                Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.Stretch => (int)_eMetricsType.TET_STRETCH,
-                Simulation.Contracts.Data.Queries.MeshQuery.MeshMetrics.WarpageAngle => (int)_eMetricsType.TET_WARPAGE,
+                MeshQuery.MeshMetrics.AspectRatio => (int)_eMetricsType.TET_ASPRATIO,
+                MeshQuery.MeshMetrics.SkewnessNormalVolume => (int)_eMetricsType.TET_SKEW_NORM_VOL,
+                MeshQuery.MeshMetrics.SkewnessNormalAngle => (int)_eMetricsType.TET_SKEW_NORM_ANGLE,
+                MeshQuery.MeshMetrics.MeshRatio => (int)_eMetricsType.TET_MESH_RATIO,
+                MeshQuery.MeshMetrics.PatchConformingOrthogonalQuality => (int)_eMetricsType.TET_SKEW_PATCHQUAL,
+                MeshQuery.MeshMetrics.LocalElementSkewness => (int)_eMetricsType.TET_SKEW_LOCAL,
+                MeshQuery.MeshMetrics.Stretch => (int)_eMetricsType.TET_STRETCH,
+                MeshQuery.MeshMetrics.WarpageAngle => (int)_eMetricsType.TET_WARPAGE,
                 _ => (int)_eMetricsType.TET_ASPRATIO
             };
         }

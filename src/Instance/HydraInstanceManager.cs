@@ -45,7 +45,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Instance
             }
 
             // Otherwise, use the default naming scheme for a fresh mesh file
-            filepath = System.IO.Path.Combine(persistedDirectory.Path, "mesh.acmo");
+            filepath = Path.Combine(persistedDirectory.Path, "mesh.acmo");
 
             // The instance is registered before it is borrowed so that the borrow below can find
             // it by id.

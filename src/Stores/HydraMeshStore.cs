@@ -26,8 +26,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Stores
         /// </summary>
         protected override IMeshView Wrap(BorrowedInstance<IHydraInstance> instance)
         {
-            var view = new HydraMeshView(instance);
-            return view;
+            return new HydraMeshView(instance);
         }
     }
 }

@@ -25,8 +25,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Util
             ISet<IPartView> parts
         )
         {
-            bool gotPartManagerPointer = geometry.TryGetPartManagerPointer(out var dsPartMgrPtr);
-            if (!gotPartManagerPointer)
+            if (!geometry.TryGetPartManagerPointer(out var dsPartMgrPtr))
             {
                 throw new InvalidOperationException("Hydra body sweeping only works with a geometry instance compatible with Part Manager");
             }

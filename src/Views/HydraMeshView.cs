@@ -1,5 +1,4 @@
 using Melmedex.Artemis.Common.Collections;
-using Melmedex.Artemis.Geometry.Data.Contracts.Interop;
 using Melmedex.Artemis.Geometry.Data.Contracts.Views;
 using Melmedex.Artemis.Mesh.Data.Contracts.Components;
 using Melmedex.Artemis.Mesh.Data.Contracts.Views;
@@ -20,13 +19,9 @@ namespace Melmedex.Artemis.Mesh.Hydra.Views
 
         public IHydraInstance Instance => _borrowedInstance.Instance;
 
-        /// <summary>
-        /// Casts the instance; throws InvalidCastException if it does not also implement
-        /// IProvideHydra.
-        /// </summary>
-        public IntPtr HydraPointer => ((IProvideHydra)Instance).HydraPointer;
+        public IntPtr HydraPointer => Instance.HydraPointer;
 
-        public Guid Id => ((ISharedInstance)Instance).Id;
+        public Guid Id => Instance.Id;
 
         public string ModuleId => HydraProvider.ModuleIdentifier;
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using System.Threading.Tasks;
+using Melmedex.Artemis.Data.Contracts.State.Operations.Outputs;
 using Melmedex.Artemis.Data.Contracts.Views;
 using Melmedex.Artemis.Geometry.Data.Contracts.Views;
 using Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate;
@@ -10,9 +12,12 @@ using Melmedex.Artemis.Mesh.Hydra.Providers;
 using Melmedex.Artemis.Mesh.Module.Contracts.Contexts;
 using Melmedex.Artemis.Mesh.Module.Contracts.Handlers.Operations;
 using Melmedex.Artemis.Module.Contracts.Attributes;
+using Melmedex.Artemis.Module.Contracts.Handlers.Operations;
 using Melmedex.Artemis.Rules.Contracts;
+using Melmedex.Artemis.Simulation.Contracts.Data.Enums;
 using Melmedex.Artemis.Simulation.Contracts.Data.Objects.AuxiliaryDefinitions.Mesh;
 using Melmedex.Artemis.Simulation.Contracts.Data.Operations;
+using Melmedex.Artemis.Simulation.Contracts.Data.Settings;
 using Microsoft.Extensions.Logging;
 using MeshOperationHandlers = Melmedex.Artemis.Mesh.Module.Contracts.Handlers.Operations.MeshOperationHandlers;
 
@@ -46,7 +51,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations
                 _handler = handler;
             }
 
-            public override System.Threading.Tasks.Task<Melmedex.Artemis.Data.Contracts.State.Operations.Outputs.GenerateMeshOperationOutput> StartOperation(Melmedex.Artemis.Module.Contracts.Handlers.Operations.IOperationRuntime runtime)
+            public override Task<GenerateMeshOperationOutput> StartOperation(IOperationRuntime runtime)
             {
                 var directory = Context.OutputDirectory.CreateDirectory(HydraProvider.PersistenceKey);
                 // The borrowed instance is released when the method exits, which happens after the
@@ -57,17 +62,16 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations
                 var target = Context.Subscope ?? Context.Geometry.GetAllBodies();
 
                 // Resolve meshing options.
-                var modelingOptions = Context.MeshWorkspace.ModelingOptions is { MidsideNodes: not Simulation.Contracts.Data.Settings.MidsideNodeSettings.ProgramControlled }
+                var modelingOptions = Context.MeshWorkspace.ModelingOptions is { MidsideNodes: not MidsideNodeSettings.ProgramControlled }
                     ? Context.MeshWorkspace.ModelingOptions
                     : Context.PhysicsAwareMeshingStep.ModelingOptions;
 
                 var meshGenerator = new HydraMeshGenerator(borrow.Instance, Context.Geometry);
 
                 // Ensure the part manager pointer is available
-                var partManagerTaggedObjectPointer = IntPtr.Zero;
                 // The mesher cannot proceed without the part manager pointer, so a missing one
                 // fails the operation before any controls are added.
-                if (!Context.Geometry.TryGetPartManagerPointer(out partManagerTaggedObjectPointer))
+                if (!Context.Geometry.TryGetPartManagerPointer(out _))
                 {
                     throw new ArgumentException($"Could not get part manager pointer from geometry view {Context.Geometry.Id}");
                 }
@@ -153,7 +157,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations
                 var hasRefinements = meshControls.OfType<ElementRefinement>().Any();
                 // The global quality check is added only for density simulations that have at
                 // least one element refinement. It goes in before those refinements are added.
-                if (Context.EngineeringIntent is Simulation.Contracts.Data.Enums.SimulationType.Density && hasRefinements)
+                if (Context.EngineeringIntent is SimulationType.Density && hasRefinements)
                 {
                     meshGenerator.AddGlobalQualityCheck();
                 }
@@ -174,7 +178,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations
 
                 //  Handle Global Controls
                 var useUserSettings = Context.MeshWorkspace.GlobalFidelity != null &&
-                                      !(Context.MeshWorkspace.GlobalFidelity.SizeFunctionMethod is Simulation.Contracts.Data.Settings.AimGlobalFidelitySettingDto.SizeFunction.ProgramControlled);
+                                      !(Context.MeshWorkspace.GlobalFidelity.SizeFunctionMethod is AimGlobalFidelitySettingDto.SizeFunction.ProgramControlled);
 
                 meshGenerator.SetGlobalControls(
                     Context.EngineeringIntent,
@@ -191,7 +195,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations
 
                 // All of the work above runs synchronously, so the task that is returned has
                 // already completed.
-                return System.Threading.Tasks.Task.FromResult(meshOutput);
+                return Task.FromResult(meshOutput);
             }
 
             /// <summary>
@@ -211,8 +215,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations
 
                 foreach (var location in refinedLocation)
                 {
-                    var contains = takenLocations.TryGetValue(location, out var takenRefinement);
-                    if (!contains)
+                    if (!takenLocations.TryGetValue(location, out var takenRefinement))
                     {
                         // If it's not contained just add and continue
                         keptLocations.Add(location);

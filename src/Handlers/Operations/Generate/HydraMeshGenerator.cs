@@ -1,6 +1,7 @@
 namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
 {
     using Melmedex.Artemis.Common.Util;
+    using Melmedex.Artemis.Contracts.Data.Locations;
     using Melmedex.Artemis.Data.Contracts.State.Operations.Outputs;
     using Melmedex.Artemis.Geometry.Data.Contracts.Interop;
     using Melmedex.Artemis.Geometry.Data.Contracts.Views;
@@ -72,10 +73,10 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
         /// <param name="geometry">The geometry to bind the generator for.</param>
         public HydraMeshGenerator(IHydraInstance hydraInstance, IGeometryView geometry)
             : this(
-                  (ISelectiveMeshingDriver)AnsCommonInterop.CreateComObject<SelectiveMeshingDriver>(),
-                  (IMeshingStateEngine)AnsCommonInterop.CreateComObject<MeshingStateEngine>(),
-                  (IMeshingProgress)AnsCommonInterop.CreateComObject<MeshingProgress>(),
-                  (IAnsMeshControlColl)AnsCommonInterop.CreateComObject<ANSSTDOBJECTSLib.AnsMeshControlColl>(),
+                  AnsCommonInterop.CreateComObject<SelectiveMeshingDriver>(),
+                  AnsCommonInterop.CreateComObject<MeshingStateEngine>(),
+                  AnsCommonInterop.CreateComObject<MeshingProgress>(),
+                  AnsCommonInterop.CreateComObject<ANSSTDOBJECTSLib.AnsMeshControlColl>(),
                   hydraInstance,
                   geometry)
         {
@@ -127,7 +128,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
 
             if (!_geometry.TryGetPartManagerPointer(out IntPtr partManagerPointer))
             {
-                throw new System.ArgumentException(string.Format("Could not get part manager pointer from geometry view {0}", _geometry.Id));
+                throw new ArgumentException(string.Format("Could not get part manager pointer from geometry view {0}", _geometry.Id));
             }
 
             // Update the parts within the hydra mesh
@@ -486,7 +487,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
                     continue;
                 }
 
-                var set = (IAnsUINTColl)AnsCommonInterop.CreateComObject<ANSCOREOBJECTSLib.AnsUINTColl>();
+                IAnsUINTColl set = AnsCommonInterop.CreateComObject<ANSCOREOBJECTSLib.AnsUINTColl>();
 
                 foreach (var body in part.Bodies)
                 {
@@ -651,14 +652,14 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate
 
             for (uint i = 1; i <= numberOfMessages; i++)
             {
-                Melmedex.JIDL.Common.Interop.AnsMeshingDriver.MeshingMessageInfo message = meshingState.GetMessageInfoByIndex(i);
+                MeshingMessageInfo message = meshingState.GetMessageInfoByIndex(i);
                 MeshingMessage theMessage = new()
                 {
                     MessageKeyword = message._MessageId,
                     Severity = message._MessageSeverity,
                 };
 
-                List<Artemis.Contracts.Data.Locations.Location> locations = new();
+                List<Location> locations = new();
                 LocationSet locationSet = new() { Locations = locations };
 
                 if (message._NumRefIds > 0)

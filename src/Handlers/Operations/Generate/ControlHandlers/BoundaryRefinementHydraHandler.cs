@@ -12,7 +12,6 @@ using Melmedex.JIDL.Common.Interop.DSObjectTypes;
 using Melmedex.JIDL.Common.Interop.idlDSLibrary.IDLDSLIBRARYLib;
 using Melmedex.JIDL.Runtime.InteropServices;
 using Melmedex.JIDL.Runtime.InteropServices.Generation;
-using IDispatch = Melmedex.JIDL.Runtime.InteropServices.Generation.Base.IDispatch;
 
 namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate.ControlHandlers
 {
@@ -231,7 +230,7 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate.ControlHandle
 
             // The filled collection is written back explicitly so the control stores the new
             // contents.
-            control.SetDataDISP(option, (IDispatch)collection);
+            control.SetDataDISP(option, collection);
         }
     }
 }

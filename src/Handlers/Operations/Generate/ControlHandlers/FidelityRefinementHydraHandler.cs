@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Melmedex.Artemis.Contracts.Data.Locations;
 using Melmedex.Artemis.Geometry.Data.Contracts.Views;
+using Melmedex.Artemis.Simulation.Contracts.Data.Enums;
 using Melmedex.Artemis.Simulation.Contracts.Data.Objects.AuxiliaryDefinitions.Mesh;
 using Melmedex.Artemis.Simulation.Contracts.Data.Util;
 using Melmedex.JIDL.Common.Interop.AnsStdObjects;
@@ -36,13 +37,13 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate.ControlHandle
             meshControl.SetType(DSMeshControls.DS_CONTROLTYPE_REFINE2);
 
             var unitSystem = _geometryView.GetUnitSystem();
-            var units = unitSystem.GetExpectedUnit(Simulation.Contracts.Data.Enums.QuantityName.Length);
+            var units = unitSystem.GetExpectedUnit(QuantityName.Length);
             // The detail size is converted into the geometry's length unit before it is written as
             // a raw number.
             var finalDetail = UnitConversionUtil.ConvertToUnit(control.Detail, units);
             // All on an empty selection is true, so an empty view list takes the edge branch.
             var allViewsAreEdges = views.All(l => l is IEdgeView);
-            if (allViewsAreEdges == true)
+            if (allViewsAreEdges)
             {
                 meshControl.SetSubType(0);
                 meshControl.SetDataR8((int)DSMeshRefine2FieldStructure.DSRefine2Edge_ElementSize, finalDetail.Value);
@@ -90,12 +91,12 @@ namespace Melmedex.Artemis.Mesh.Hydra.Handlers.Operations.Generate.ControlHandle
                 meshControl.SetDataR8((int)DSMeshRefine2FieldStructure.DSRefine2ElementsAdvanced_GrowthRate, function.GrowthRate);
                 // For edge selections the growth rate is also written to the edge field, so both
                 // element and edge growth match.
-                if (allViewsAreEdges == true)
+                if (allViewsAreEdges)
                 {
                     meshControl.SetDataR8((int)DSMeshRefine2FieldStructure.DSRefine2EdgeAdvanced_GrowthRate, function.GrowthRate);
                 }
             }
-            else if (allViewsAreEdges == true)
+            else if (allViewsAreEdges)
             {
                 // Without a user-defined function, edge selections get a fixed edge growth rate of
                 // 1.2.
